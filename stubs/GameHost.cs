@@ -64,7 +64,7 @@ namespace RoR2
         // Then the game has loaded.
         public static void Start(params Assembly[] plugins)
         {
-            var pending = plugins.Concat(new[] { typeof(GameHost).Assembly }).SelectMany(a => a.GetTypes())
+            var pending = new[] { typeof(GameHost).Assembly }.Concat(plugins).SelectMany(a => a.GetTypes())
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Where(m => m.IsDefined(typeof(SystemInitializerAttribute), false)).ToList();
             while (pending.Count > 0)

@@ -166,7 +166,8 @@ namespace UnityEngine
             foreach (var b in live.Where(b => b.Active).ToArray()) if (!b.started) { b.started = true; b.Send("Start"); }
             foreach (var b in live.Where(b => b.Active).ToArray()) b.Send("LateUpdate");
         }
-        internal static void Clear() { live.Clear(); }
+        // A new game: every earlier component is gone, without messages.
+        internal static void Clear() { foreach (var b in live) b.destroyed = true; live.Clear(); }
     }
 
     public class ScriptableObject : Object

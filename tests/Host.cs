@@ -19,9 +19,9 @@ namespace EngineerUnionBuilder.Tests
         {
             var log = new StringWriter(); Console.SetOut(log);
             GameHost.Reset();
-            if (damage != null)
+            var folder = damage == null ? null : Directory.CreateTempSubdirectory().FullName;
+            if (folder != null)
             {
-                var folder = Directory.CreateTempSubdirectory().FullName;
                 foreach (var file in Directory.GetFiles(AppContext.BaseDirectory).Where(f => f.EndsWith(".meshbin") || f.EndsWith(".png")))
                     File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
                 damage(folder);
@@ -29,6 +29,8 @@ namespace EngineerUnionBuilder.Tests
             }
             if (plugin) new GameObject("BepInEx_Manager").AddComponent<EngineerUnionBuilderPlaytest.EngineerUnionBuilder>();
             GameHost.Start(typeof(EngineerUnionBuilderPlaytest.EngineerUnionBuilder).Assembly);
+            // Only startup reads the copy.
+            if (folder != null) Directory.Delete(folder, true);
             return log.ToString();
         }
         public static Action<string> Write(string asset, byte[] data) { return folder => File.WriteAllBytes(Path.Combine(folder, asset + ".meshbin"), data); }

@@ -89,7 +89,7 @@ namespace RoR2
             body.AddComponent<CharacterBody>(); body.AddComponent<EntityStateMachine>();
             var modelObject = Model(body.transform, model, renderer, bones, special, Reference(renderer, bones), Material("mat" + name));
             body.AddComponent<ModelLocator>().modelTransform = modelObject.transform;
-            var target = modelObject.GetComponentInChildren<SkinnedMeshRenderer>(true);
+            var target = Renderer(modelObject);
             var parameters = ScriptableObject.CreateInstance<SkinDefParams>();
             parameters.rendererInfos = new[] { new CharacterModel.RendererInfo { renderer = target, defaultMaterial = target.sharedMaterial } };
             parameters.meshReplacements = new[] { new SkinDefParams.MeshReplacement { renderer = target, mesh = target.sharedMesh } };
@@ -137,7 +137,7 @@ namespace RoR2
             return mesh;
         }
         private static Material Material(string name) { return new Material(shader) { name = name }; }
-        private static SkinnedMeshRenderer Renderer(GameObject body) { return body.GetComponentInChildren<SkinnedMeshRenderer>(true); }
+        private static SkinnedMeshRenderer Renderer(GameObject o) { return o.GetComponentInChildren<SkinnedMeshRenderer>(true); }
         private static GameObject Child(Transform parent, string name)
         {
             var child = new GameObject(name); child.transform.SetParent(parent);

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using EntityStates.Engi.EngiWeapon;
 using RoR2;
@@ -32,7 +31,7 @@ namespace EngineerUnionBuilder.Tests
         [Fact]
         public void DamagedAssetRollsBackAndTheGameGoesOn()
         {
-            var log = Host.Load(folder => File.WriteAllBytes(Path.Combine(folder, "union-builder.meshbin"), new byte[] { 1, 2, 3 }));
+            var log = Host.Load(Host.Write("union-builder", new byte[] { 1, 2, 3 }));
             foreach (var body in new[] { "EngiTurretBody", "EngiWalkerTurretBody", "EngiBody" }) Assert.Single(Host.Skins(body));
             Assert.Equal(3, SkinCatalog.skinCount);
             GameHost.OpenMainMenu();

@@ -434,10 +434,10 @@ namespace EngineerUnionBuilderPlaytest
             using (var r = new BinaryReader(File.OpenRead(path)))
             {
                 if (new string(r.ReadChars(4)) != "PWE2") throw new InvalidDataException("Invalid mesh signature.");
-                int vertexCount = r.ReadInt32(), triangleCount = r.ReadInt32(), boneCount = r.ReadInt32();
-                // triangleCount counts indices, not triangles, so it must be a multiple of 3. The
-                // bone count must equal the target renderer's bone count.
-                if (vertexCount < 3 || vertexCount > 200000 || triangleCount < 3 || triangleCount > 1200000 || triangleCount % 3 != 0 || boneCount != renderer.bones.Length)
+                int vertexCount = r.ReadInt32(), indexCount = r.ReadInt32(), boneCount = r.ReadInt32();
+                // The index count must be a multiple of 3. The bone count must equal the target
+                // renderer's bone count.
+                if (vertexCount < 3 || vertexCount > 200000 || indexCount < 3 || indexCount > 1200000 || indexCount % 3 != 0 || boneCount != renderer.bones.Length)
                     throw new InvalidDataException("Invalid mesh dimensions.");
                 var remap = new int[boneCount]; var seen = new HashSet<int>();
                 for (int i = 0; i < boneCount; i++)
@@ -454,10 +454,10 @@ namespace EngineerUnionBuilderPlaytest
                 for (int i = 0; i < boneCount; i++)
                 {
                     var m = new Matrix4x4();
-                    // Matrices are stored row by row: 16 floats, with j as the row and kk as the
+                    // Matrices are stored row by row: 16 floats, with j as the row and k as the
                     // column.
-                    for (int j = 0; j < 4; j++) for (int kk = 0; kk < 4; kk++)
-                    { float v = r.ReadSingle(); if (float.IsNaN(v) || float.IsInfinity(v)) throw new InvalidDataException("Invalid bind matrix."); m[j, kk] = v; }
+                    for (int j = 0; j < 4; j++) for (int k = 0; k < 4; k++)
+                    { float v = r.ReadSingle(); if (float.IsNaN(v) || float.IsInfinity(v)) throw new InvalidDataException("Invalid bind matrix."); m[j, k] = v; }
                     if (Math.Abs(m.determinant) < 1e-5f) throw new InvalidDataException("Singular bind matrix.");
                     binds[remap[i]] = m;
                 }
@@ -477,8 +477,8 @@ namespace EngineerUnionBuilderPlaytest
                     if (!Finite(vertices[i]) || !Finite(normals[i])) throw new InvalidDataException("Non-finite vertex.");
                     weights[i] = new BoneWeight { boneIndex0 = indices[0], boneIndex1 = indices[1], boneIndex2 = indices[2], boneIndex3 = indices[3], weight0 = w[0], weight1 = w[1], weight2 = w[2], weight3 = w[3] };
                 }
-                var triangles = new int[triangleCount];
-                for (int i = 0; i < triangleCount; i++) { triangles[i] = r.ReadInt32(); if (triangles[i] < 0 || triangles[i] >= vertexCount) throw new InvalidDataException("Triangle out of range."); }
+                var triangles = new int[indexCount];
+                for (int i = 0; i < indexCount; i++) { triangles[i] = r.ReadInt32(); if (triangles[i] < 0 || triangles[i] >= vertexCount) throw new InvalidDataException("Triangle out of range."); }
                 // The file must end exactly after the last index, so a count that disagrees with
                 // the data is caught.
                 if (r.BaseStream.Position != r.BaseStream.Length) throw new InvalidDataException("Unexpected trailing mesh data.");

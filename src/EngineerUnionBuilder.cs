@@ -553,9 +553,9 @@ namespace EngineerUnionBuilderPlaytest
                     ghost = ghostLoad.Result;
                 }
                 if (!ghost) throw new InvalidOperationException("Missing mine ghost " + name);
-                var instance = Instantiate(ghost, cosmeticStorage.transform); instance.name = "EclipseUnionBuilder_" + name + "Ghost";
+                var ghostTemplate = Instantiate(ghost, cosmeticStorage.transform); ghostTemplate.name = "EclipseUnionBuilder_" + name + "Ghost";
                 var asset = name == "EngiMine" ? "pressure-mine" : "spider-mine";
-                var renderers = instance.GetComponentsInChildren<SkinnedMeshRenderer>(true).Where(r => MineAsset(r) == asset).ToArray();
+                var renderers = ghostTemplate.GetComponentsInChildren<SkinnedMeshRenderer>(true).Where(r => MineAsset(r) == asset).ToArray();
                 // Exactly one matching renderer is required, or the replacement would change the
                 // wrong part.
                 if (renderers.Length != 1) throw new InvalidOperationException("Ambiguous mine renderer " + name + ": " + renderers.Length);
@@ -571,8 +571,8 @@ namespace EngineerUnionBuilderPlaytest
                 var baked = new Mesh(); target.BakeMesh(baked);
                 var bounds = target.localBounds; bounds.Encapsulate(baked.bounds.min); bounds.Encapsulate(baked.bounds.max); bounds.Expand(bounds.size * .5f);
                 target.localBounds = bounds; Destroy(baked); target.updateWhenOffscreen = true;
-                instance.SetActive(true);
-                replacements.Add(new RoR2.SkinDefParams.ProjectileGhostReplacement { projectilePrefab = load.Result, projectileGhostReplacementPrefab = instance, ghostReplacementAddress = new AssetReferenceT<GameObject>("") });
+                ghostTemplate.SetActive(true);
+                replacements.Add(new RoR2.SkinDefParams.ProjectileGhostReplacement { projectilePrefab = load.Result, projectileGhostReplacementPrefab = ghostTemplate, ghostReplacementAddress = new AssetReferenceT<GameObject>("") });
                 Logger.LogInfo("ENGINEER_E1_MINE_READY asset=" + asset + " vertices=" + authored.vertexCount + " native effects/controller preserved");
             }
             bodySkin.skinDefParams.projectileGhostReplacements = replacements.ToArray();

@@ -43,8 +43,7 @@ namespace EngineerUnionBuilderPlaytest
                     {
                         // A nested enumerator finishes before its parent resumes; only other
                         // values reach the caller.
-                        IEnumerator nested = yielded as IEnumerator;
-                        if (nested != null) stack.Push(nested);
+                        if (yielded is IEnumerator nested) stack.Push(nested);
                         else yield return yielded;
                     }
                 }

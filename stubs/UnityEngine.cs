@@ -335,7 +335,9 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float realtimeSinceStartup { get { return (float)(DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds; } }
+        // Counted from the first time anything reads the clock.
+        private static readonly Stopwatch clock = Stopwatch.StartNew();
+        public static float realtimeSinceStartup { get { return (float)clock.Elapsed.TotalSeconds; } }
     }
 }
 
